@@ -106,7 +106,7 @@ public partial class CCController : Node2D
     }
 
 
-    public async Task ApplyVulnerable(int id, string arg, bool check)
+    public async Task evulnup(int id, string arg, bool check)
     {
         if (!IsCombat(id))
         {
@@ -389,9 +389,6 @@ public partial class CCController : Node2D
             return;
         }
         var enemy = enemies[randomize(enemies.Count)];
-        // The parsed value is not used for the heal amount, but a non-numeric arg still throws
-        // here.
-        var amt = int.Parse(arg);
         if (enemy.CurrentHp >= enemy.MaxHp)
         {
             Retry(id);

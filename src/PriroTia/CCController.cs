@@ -471,7 +471,7 @@ public partial class CCController : Node2D
         Success(id);
     }
 
-    public async Task WinCombat(int id, string arg, bool check)
+    public async Task win(int id, string arg, bool check)
     {
         if (!IsCombat(id)) { Retry(id); return; }
 
