@@ -115,7 +115,7 @@ public partial class CCController : Node2D
         string arg = split < 0 ? "" : cmd.Substring(split + 1);
 
         MethodInfo method = GetType().GetMethod(name, new[] { typeof(int), typeof(string), typeof(bool) });
-        if (method == null || method.ReturnType != typeof(Task))
+        if (method == null)
         {
             GD.Print("[PriroTia] No effect named " + name);
             Failure(id);
