@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading;
+using System.Threading.Tasks;
 using Godot;
 using MegaCrit.Sts2.Core.Combat;
 using MegaCrit.Sts2.Core.Commands;
@@ -48,7 +49,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void InAFightTheEffectComesAsACardThatBlocksOtherPlaysAndAutoPlays()
+    public async Task InAFightTheEffectComesAsACardThatBlocksOtherPlaysAndAutoPlays()
     {
         var player = Stage.Fight();
         Assert.Equal(0, Request("goldup_10"));
@@ -57,7 +58,7 @@ public class ConnectionTests
         Assert.Equal("Gain 10 Gold", card.Title);
         Assert.False(hand.Cards.First(c => c != card).TryManualPlay(CombatManager.Instance.DebugOnlyGetState().Enemies.First()));
 
-        PlayerCmd.EndTurn(player, false).Wait();
+        await PlayerCmd.EndTurn(player, false);
         Assert.Equal(109, player.Gold);
         Assert.Contains(card, PileType.Exhaust.GetPile(player).Cards);
     }
@@ -82,7 +83,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void MultiAndEveryChooseTheirPlayers()
+    public async Task MultiAndEveryChooseTheirPlayers()
     {
         Stage.Fight();
         Assert.Equal(3, Request("multigoldup_10"));
@@ -95,17 +96,17 @@ public class ConnectionTests
         Assert.Equal((109, 109), (local.Gold, other.Gold));
 
         Assert.Equal(0, Request("multigoldup_10"));
-        PlayerCmd.EndTurn(local, false).Wait();
+        await PlayerCmd.EndTurn(local, false);
         Assert.Equal((109, 119), (local.Gold, other.Gold));
     }
 
     [Fact]
-    public void MapEffectsChangeTheNextPointsAndMoveOnceTheMapOpens()
+    public async Task MapEffectsChangeTheNextPointsAndMoveOnceTheMapOpens()
     {
         var player = Stage.Fight();
         Assert.Equal(0, Request("chestmap"));
         Assert.Equal(0, Request("movemap"));
-        PlayerCmd.EndTurn(player, false).Wait();
+        await PlayerCmd.EndTurn(player, false);
         CombatManager.Instance.EndCombat();
         ((SceneTree)Engine.GetMainLoop()).RunFrame(0.05);
 
