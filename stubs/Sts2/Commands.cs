@@ -131,11 +131,12 @@ public static class CreatureCmd
         return Task.CompletedTask;
     }
 
-    // A dead monster leaves the fight, and the fight is won once no enemy is left.
+    // A dead monster leaves the fight, and the fight is won once no enemy is left; a dead player or
+    // pet (Osty) stays in it at 0 HP.
     public static async Task Kill(Creature creature, bool force = false)
     {
         creature.SetCurrentHpInternal(0);
-        if (creature.Player != null) return;
+        if (creature.Player != null || creature.PetOwner != null) return;
         CombatManager.Instance.DebugOnlyGetState().creatures.Remove(creature);
         await CombatManager.Instance.CheckWinCondition();
     }
