@@ -24,7 +24,7 @@ public class Node
 
     internal readonly List<Node> Children = new();
 
-    public Node Parent { get; private set; }
+    internal Node Parent { get; private set; }
 
     public void AddChild(Node node)
     {

@@ -105,13 +105,10 @@ public abstract class CardModel : AbstractModel
     {
         EnergyCost = new CardEnergyCost(energyCost);
         Type = type;
-        Rarity = rarity;
         TargetType = targetType;
     }
 
     public CardType Type { get; }
-
-    public CardRarity Rarity { get; }
 
     public TargetType TargetType { get; }
 

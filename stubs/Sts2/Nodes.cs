@@ -103,7 +103,7 @@ namespace MegaCrit.Sts2.Core.Nodes.Rooms
 
         public NCreature GetCreatureNode(Creature creature)
         {
-            if (!creatureNodes.TryGetValue(creature, out var node)) creatureNodes[creature] = node = new NCreature { Creature = creature };
+            if (!creatureNodes.TryGetValue(creature, out var node)) creatureNodes[creature] = node = new NCreature();
             return node;
         }
     }
@@ -111,10 +111,7 @@ namespace MegaCrit.Sts2.Core.Nodes.Rooms
 
 namespace MegaCrit.Sts2.Core.Nodes.Combat
 {
-    public class NCreature : Node2D
-    {
-        public Creature Creature { get; internal set; }
-    }
+    public class NCreature : Node2D {}
 }
 
 namespace MegaCrit.Sts2.Core.Audio.Debug
