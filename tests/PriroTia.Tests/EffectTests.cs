@@ -31,7 +31,7 @@ public class EffectTests
         foreach (var c in codes) { Assert.True(Stage.Check(c, p) == CCStatus.Retry, c); Stage.Run(c, p); }
     }
 
-    static string[] X(int n, string code) => Enumerable.Repeat(code, n).ToArray();
+    static string[] Times(int n, string code) => Enumerable.Repeat(code, n).ToArray();
 
     static List<Creature> Foes => CombatManager.Instance.DebugOnlyGetState().Enemies.ToList();
 
@@ -49,14 +49,14 @@ public class EffectTests
         var s = p.PlayerCombatState;
         Yes(p, "energyup", "starsup");
         Assert.Equal((4, 1), (s.Energy, s.Stars));
-        Yes(p, [.. X(4, "energydown"), "starsdown"]);
+        Yes(p, [.. Times(4, "energydown"), "starsdown"]);
         No(p, "energydown", "starsdown");
         Assert.Equal((0, 0), (s.Energy, s.Stars));
 
-        Yes(p, X(9, "potslotup"));
+        Yes(p, Times(9, "potslotup"));
         No(p, "potslotup");
         Assert.Equal(12, p.MaxPotionCount);
-        Yes(p, X(11, "potslotdown"));
+        Yes(p, Times(11, "potslotdown"));
         No(p, "potslotdown");
         Assert.Equal(1, p.MaxPotionCount);
 
@@ -82,10 +82,10 @@ public class EffectTests
         Assert.Equal(hp - 11, foe.CurrentHp);
         Assert.Equal([typeof(DarkOrb), typeof(GlassOrb), typeof(PlasmaOrb)], q.Orbs.Select(o => o.GetType()));
 
-        Yes(p, X(7, "orbslotsup"));
+        Yes(p, Times(7, "orbslotsup"));
         No(p, "orbslotsup");
         Assert.Equal(10, q.Capacity);
-        Yes(p, X(10, "orbslotsdown"));
+        Yes(p, Times(10, "orbslotsdown"));
         No(p, "orbslotsdown", "chdark", "chfrost", "chglass", "chlightning", "chplasma");
         Assert.Equal((0, 0), (q.Capacity, q.Orbs.Count));
         Yes(p, "orbslotsup");
@@ -235,7 +235,7 @@ public class EffectTests
         Yes(p, "drawexhaust");
         No(p, "drawexhaust");
         Assert.Equal(burnt, Of(PileType.Hand, p)[0]);
-        Yes(p, X(4, "draw"));
+        Yes(p, Times(4, "draw"));
         No(p, "draw");
         Assert.Equal(tossed, Of(PileType.Hand, p)[0]);
         Assert.Equal(9, Of(PileType.Hand, p).Count);
@@ -246,11 +246,11 @@ public class EffectTests
         Yes(p, "downgrade");
         No(p, "downgrade");
         Assert.Equal(0, up.CurrentUpgradeLevel);
-        Yes(p, X(9, "upgrade"));
+        Yes(p, Times(9, "upgrade"));
         No(p, "upgrade");
         Assert.All(Of(PileType.Hand, p), c => Assert.Equal(1, c.CurrentUpgradeLevel));
 
-        Yes(p, X(9, "discard"));
+        Yes(p, Times(9, "discard"));
         No(p, "discard", "exhaust", "upgrade", "downgrade", "costup", "costdown", "freecard", "playcard");
         Assert.Equal((0, 9), (Of(PileType.Hand, p).Count, Of(PileType.Discard, p).Count));
         Leave();
@@ -341,7 +341,7 @@ public class EffectTests
         held[gone] = Pick(ModelDb.AllPotions).GetType();
         Assert.Equal(held, Slots());
         Assert.All(p.Potions, x => Assert.True(x.IsMutable && x.Owner == p));
-        Yes(p, X(5, "takepot"));
+        Yes(p, Times(5, "takepot"));
         No(p, "takepot");
         Assert.Empty(p.Potions);
 
