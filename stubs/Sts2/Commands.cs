@@ -75,7 +75,7 @@ public static class PlayerCmd
         var ctx = new BlockingPlayerChoiceContext();
         var hand = PileType.Hand.GetPile(player);
         foreach (var card in hand.Cards.Where(c => c.HasTurnEndInHandEffect).ToList())
-            await card.OnTurnEndInHand(ctx);
+            if (hand.Cards.Contains(card)) await card.OnTurnEndInHand(ctx);
         foreach (var card in hand.Cards.ToList())
             PileType.Discard.GetPile(player).Add(card);
         if (!CombatManager.Instance.IsInProgress) return;
