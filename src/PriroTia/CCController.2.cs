@@ -421,8 +421,17 @@ public partial class CCController : Node2D
             return;
         }
 
-        // The dry run stops before the sound, the monster lookup and any state change, so it only
-        // shows whether a summon slot and combat are available.
+        arg = arg.ToUpper().Replace("_", "");
+        // Ids are matched after uppercasing and removing underscores, so "fog_mog", "FOGMOG" and
+        // "fogmog" all select the same entry. The first match wins; no match fails the request.
+        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
+        if (model == null)
+        {
+            Failure(id);
+            return;
+        }
+        // The dry run stops before the sound and any state change, so it shows whether a summon
+        // slot, combat and the monster are available.
         if (check)
         {
             Success(id);
@@ -430,10 +439,6 @@ public partial class CCController : Node2D
         }
         SfxCmd.Play("event:/sfx/enemy/enemy_attacks/fogmog/fogmog_summon");
         var combatState = CombatManager.Instance.DebugOnlyGetState();
-        arg = arg.ToUpper();
-        // Ids are matched after uppercasing and removing underscores, so "fog_mog", "FOGMOG" and
-        // "fogmog" all select the same entry. The first match wins.
-        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
         var enemy = await CreatureCmd.Add(model.ToMutable(), combatState, CombatSide.Enemy, null);
         var node = NCombatRoom.Instance?.GetCreatureNode(enemy);
         spawned.Add(enemy);
@@ -486,6 +491,13 @@ public partial class CCController : Node2D
             return;
         }
 
+        arg = arg.ToUpper().Replace("_", "");
+        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
+        if (model == null)
+        {
+            Failure(id);
+            return;
+        }
         if (check)
         {
             Success(id);
@@ -493,8 +505,6 @@ public partial class CCController : Node2D
         }
         SfxCmd.Play("event:/sfx/enemy/enemy_attacks/fogmog/fogmog_summon");
         var combatState = CombatManager.Instance.DebugOnlyGetState();
-        arg = arg.ToUpper();
-        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
         var enemy = await CreatureCmd.Add(model.ToMutable(), combatState, CombatSide.Enemy, null);
         var node = NCombatRoom.Instance?.GetCreatureNode(enemy);
         spawned.Add(enemy);
@@ -541,6 +551,13 @@ public partial class CCController : Node2D
             return;
         }
 
+        arg = arg.ToUpper().Replace("_", "");
+        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
+        if (model == null)
+        {
+            Failure(id);
+            return;
+        }
         if (check)
         {
             Success(id);
@@ -548,8 +565,6 @@ public partial class CCController : Node2D
         }
         SfxCmd.Play("event:/sfx/enemy/enemy_attacks/fogmog/fogmog_summon");
         var combatState = CombatManager.Instance.DebugOnlyGetState();
-        arg = arg.ToUpper();
-        var model = ModelDb.Monsters.Where(c => c.Id.Entry.ToUpper().Replace("_", "") == arg).FirstOrDefault();
         var enemy = await CreatureCmd.Add(model.ToMutable(), combatState, CombatSide.Enemy, null);
         var node = NCombatRoom.Instance?.GetCreatureNode(enemy);
         spawned.Add(enemy);

@@ -199,7 +199,12 @@ public class EffectTests
     {
         var p = Stage.Fight();
         p.RunState.CurrentActIndex = act;
-        Yes(p, "spawn_Nibbit", "spawn2_BowlbugRock", "spawn3_TwigSlimeM");
+        foreach (var c in new[] { "spawn_Nosuch", "spawn2_Nosuch", "spawn3_Nosuch" })
+        {
+            Assert.Equal(CCStatus.Failure, Stage.Check(c, p));
+            Stage.Run(c, p);
+        }
+        Yes(p, "spawn_Nibbit", "spawn2_Bowlbug_Rock", "spawn3_TwigSlimeM");
         No(p, "spawn_Nibbit", "spawn2_Nibbit", "spawn3_Nibbit");
         var added = Foes.Skip(2).ToList();
         Assert.Equal(Stage.Controller.spawned, added);
