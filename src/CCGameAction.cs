@@ -138,7 +138,7 @@ public class CCGameAction : GameAction
     {
     	// Set before running the command, so ExecuteCommand sees the owner of this action as host.
     	CCController.host = OwnerId;
-        return PriroTia.CCController.instance.ExecuteCommand(Cmd, -1, rng, choice, play, viewer);
+        return CCController.instance.ExecuteCommand(Cmd, -1, rng, choice, play, viewer);
     }
 
     /// <summary>

@@ -279,8 +279,8 @@ namespace PriroTia {
             // instead of being reported as success.
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 // The procure hook runs after the potion is in the slot, so hook listeners see it
                 // as owned. Success follows the hook.
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
@@ -318,8 +318,8 @@ namespace PriroTia {
             PotionModel pot = ModelDb.Potion<FlexPotion>().ToMutable();
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
                 Success(id);
             }
@@ -355,8 +355,8 @@ namespace PriroTia {
             PotionModel pot = ModelDb.Potion<BlockPotion>().ToMutable();
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
                 Success(id);
             }
@@ -392,8 +392,8 @@ namespace PriroTia {
             PotionModel pot = ModelDb.Potion<FirePotion>().ToMutable();
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
                 Success(id);
             }
@@ -429,8 +429,8 @@ namespace PriroTia {
             PotionModel pot = ModelDb.Potion<EnergyPotion>().ToMutable();
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
                 Success(id);
             }
@@ -466,8 +466,8 @@ namespace PriroTia {
             PotionModel pot = ModelDb.Potion<SwiftPotion>().ToMutable();
             PotionProcureResult result = player.AddPotionInternal(pot);
             if(result.success) {
-                (NDebugAudioManager.Instance)?.Play("gain_potion.mp3");
-                (NRun.Instance)?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
+                NDebugAudioManager.Instance?.Play("gain_potion.mp3");
+                NRun.Instance?.GlobalUi.TopBar.PotionContainer.AnimatePotion(pot, null);
                 await Hook.AfterPotionProcured(player.RunState, CombatManager.Instance.DebugOnlyGetState(), pot);
                 Success(id);
             }

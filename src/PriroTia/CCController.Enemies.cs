@@ -470,8 +470,6 @@ public partial class CCController : Node2D
             // In act index 2 this summon keeps its full HP and strength and is only drawn smaller.
             node.Scale = new Vector2(0.75f, 0.75f);
         }
-        // The stun must run after the HP, strength and scale changes, as the existing comment
-        // says.
         await CreatureCmd.Stun(enemy); // battle start actions used, so just stun, but do this last
         Success(id);
     }

@@ -175,8 +175,6 @@ public partial class CCController : Node2D
             return;
         }
 
-        var state = CombatManager.Instance.DebugOnlyGetState();
-
         var hand = PileType.Hand.GetPile(player);
         var drawPile = PileType.Draw.GetPile(player);
 
@@ -233,11 +231,11 @@ public partial class CCController : Node2D
         }
 
         var hand = PileType.Hand.GetPile(player);
-        var drawPile = PileType.Exhaust.GetPile(player);
+        var exhaustPile = PileType.Exhaust.GetPile(player);
 
         // Takes the first card of the exhaust pile; the count check above guarantees it is not
         // null.
-        var card = drawPile.Cards.FirstOrDefault();
+        var card = exhaustPile.Cards.FirstOrDefault();
         await CardPileCmd.Add(card, hand, CardPilePosition.Top, null, false);
 
         card.InvokeDrawn();

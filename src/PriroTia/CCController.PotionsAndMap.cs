@@ -98,8 +98,8 @@ public partial class CCController : Node2D
 			Retry(id);
 			return;
 		}
-		List<PotionModel> otherplayer = player.Potions.ToList();
-		if (otherplayer.ToList().Count() < 1)
+		List<PotionModel> potions = player.Potions.ToList();
+		if (potions.Count() < 1)
 		{
 			Retry(id);
 			return;
@@ -112,7 +112,7 @@ public partial class CCController : Node2D
 
 		// randomize is given the potion count, which the check above keeps at one or more, so the
 		// list is never indexed while empty.
-		PotionModel pot = otherplayer.ToList()[randomize(otherplayer.Count())];
+		PotionModel pot = potions[randomize(potions.Count())];
 		await PotionCmd.Discard(pot);
 		Success(id);
 	}
